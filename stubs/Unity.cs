@@ -5,7 +5,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave }
 
     public class Object
     {
