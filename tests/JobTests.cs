@@ -34,10 +34,10 @@ public class JobTests
         for (int i = 0; i < count; i++) Engine.Frame(1 / 60f);
     }
 
-    private static void Select(string button)
+    private static void Select(string button, int frames = 60)
     {
         Page.buttons.Single(b => b.name == button).OnSelect();
-        Frames();
+        Frames(frames);
     }
 
     private static void Pick(string code, int frames = 60)
@@ -60,8 +60,7 @@ public class JobTests
     public void AutoPicksTheSavedRegionTwoFramesAfterStart()
     {
         var menu = Menu(code: "eu");
-        Page.buttons.Single(b => b.name == "Host").OnSelect();
-        Frames(2);
+        Select("Host", 2);
         Assert.Null(menu.region);
         Frames(1);
         Assert.Equal("eu", menu.region);
