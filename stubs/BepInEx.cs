@@ -43,9 +43,12 @@ namespace BepInEx.Configuration
             if (!File.Exists(path)) return;
             string section = "";
             foreach (var line in File.ReadAllLines(path).Select(l => l.Trim()))
+            {
+                int equals = line.IndexOf('=');
                 if (line.StartsWith("[")) section = line.Trim('[', ']');
-                else if (!line.StartsWith("#") && line.Contains("="))
-                    saved[section + "." + line.Split('=')[0].Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (!line.StartsWith("#") && equals >= 0)
+                    saved[section + "." + line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
+            }
         }
 
         /// <summary>The value saved in the file, else the default; the file is written at once.</summary>
