@@ -98,9 +98,9 @@ namespace AutoRegion
 
                 // A button counts as the public-play one if either its popup's first option or its
                 // own click event calls ButtonEventPlayRandom as a persistent listener.
-                bool path1 = Calls(option1, "ButtonEventPlayRandom");
-                bool path2 = button != null && Calls(button.onClick, "ButtonEventPlayRandom");
-                if (!path1 && !path2) return true;
+                bool popupCalls = Calls(option1, "ButtonEventPlayRandom");
+                bool clickCalls = button != null && Calls(button.onClick, "ButtonEventPlayRandom");
+                if (!popupCalls && !clickCalls) return true;
 
                 Plugin.Log.LogInfo("Public warning accepted automatically.");
                 option1.Invoke();
@@ -184,10 +184,10 @@ namespace AutoRegion
                     Plugin.Log.LogInfo($"Preferred region saved: '{code}'.");
                 }
 
-                var typeField = AccessTools.Field(__instance.GetType(), "type")?.GetValue(__instance);
+                var pageType = AccessTools.Field(__instance.GetType(), "type")?.GetValue(__instance);
                 // Only a page whose "type" field converts to 1 leads on to the server list; any
                 // other type, or a missing field, returns here.
-                bool isSelection = typeField != null && Convert.ToInt32(typeField) == 1;
+                bool isSelection = pageType != null && Convert.ToInt32(pageType) == 1;
                 if (!isSelection || !Plugin.JumpStraightToServerList.Value) return;
 
                 // Runs on the persistent Runner rather than the regions page, so the delay
