@@ -3,7 +3,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
@@ -92,7 +91,7 @@ namespace AutoRegion
                 if (!Plugin.AutoAcceptWarning.Value || __instance == null) return true;
                 var popup = AccessTools.Field(__instance.GetType(), "menuButtonPopUp")?.GetValue(__instance) as UnityEngine.Object;
                 if (popup == null) return true;
-                var option1 = AccessTools.Field(popup.GetType(), "option1Event")?.GetValue(popup) as UnityEngine.Events.UnityEvent;
+                var option1 = AccessTools.Field(popup.GetType(), "option1Event")?.GetValue(popup) as UnityEvent;
                 var button = AccessTools.Field(__instance.GetType(), "button")?.GetValue(__instance) as Button;
                 if (option1 == null) return true;
 
@@ -123,10 +122,10 @@ namespace AutoRegion
                 var tPageIndex = AccessTools.TypeByName("MenuPageIndex");
                 object mainIdx = Enum.Parse(tPageIndex, "Main");
                 // All pages close first so that Main is the only page open afterwards.
-                AccessTools.Method(tManager, "PageCloseAll", null, null)?.Invoke(manager, null);
-                var main = AccessTools.Method(tManager, "PageOpen", null, null)?.Invoke(manager, new object[] { mainIdx, false });
+                AccessTools.Method(tManager, "PageCloseAll")?.Invoke(manager, null);
+                var main = AccessTools.Method(tManager, "PageOpen")?.Invoke(manager, new object[] { mainIdx, false });
                 if (main != null)
-                    AccessTools.Method(tManager, "PageSelectButtonByEvent", null, null)?.Invoke(manager, new object[] { main, "ButtonEventPlayRandom" });
+                    AccessTools.Method(tManager, "PageSelectButtonByEvent")?.Invoke(manager, new object[] { main, "ButtonEventPlayRandom" });
                 return false;
             }
             catch (Exception e) { Plugin.Log.LogError(e); return true; }
@@ -168,7 +167,7 @@ namespace AutoRegion
             yield return null;
             if (page == null || !page.isActiveAndEnabled) yield break;
             Plugin.Log.LogInfo($"Auto-selecting region '{code}'.");
-            AccessTools.Method(page.GetType(), "PickRegion", null, null)?.Invoke(page, new object[] { code });
+            AccessTools.Method(page.GetType(), "PickRegion")?.Invoke(page, new object[] { code });
         }
 
         public static void PickRegionPostfix(object __instance, string __0)
@@ -219,8 +218,8 @@ namespace AutoRegion
                 yield break;
 
             object serverListIdx = Enum.Parse(AccessTools.TypeByName("MenuPageIndex"), "ServerList");
-            AccessTools.Method(tManager, "PageCloseAll", null, null)?.Invoke(manager, null);
-            AccessTools.Method(tManager, "PageOpen", null, null)?.Invoke(manager, new object[] { serverListIdx, false });
+            AccessTools.Method(tManager, "PageCloseAll")?.Invoke(manager, null);
+            AccessTools.Method(tManager, "PageOpen")?.Invoke(manager, new object[] { serverListIdx, false });
             Plugin.Log.LogInfo($"Opened server list ({waited:0.00} s after region pick).");
         }
     }
